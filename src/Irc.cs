@@ -49,7 +49,8 @@ namespace Soldefen
                         }
                         else
                         {
-                            IrcClient.SendChat(cmd, ChannelName);
+                            string[] parts = splitMsg(cmd);
+                            for (int i = 1; i < parts.Length; i++) { IrcClient.SendChat(parts[i], ChannelName); }
                             Form1.ChatAppend(DateTime.Now.ToString("T") + " <Soldefen> " + cmd);
                             cmd = "";
                         }
@@ -112,7 +113,7 @@ namespace Soldefen
                 {
                     channel = x[2];
                     channel = RemoveColon(channel);
-                    ChannelName = channel;
+                    if (channel.StartsWith("#")) { ChannelName = channel; }
                 }
                 else
                 {
@@ -149,7 +150,7 @@ namespace Soldefen
                     sender1 = x[0].Split('!')[0];
                     sender1 = sender1.Split(':')[1];
                     string[] oldnick = e.Data.Split(':');
-                    Form1.ChatAppend("User: " + sender1 + " is now known as " + oldnick[1] + ".");
+                    Form1.ChatAppend("User: " + sender1 + " is now known as " + oldnick[oldnick.Length - 1] + ".");
                     break;             
                 case "PRIVMSG":
                     channel = x[2].ToLower();
@@ -167,6 +168,7 @@ namespace Soldefen
 
                     if (msg.Contains("\u0001ACTION".ToString()))
                     {
+                        msg = msg.Replace("\u0001ACTION", String.Empty).Trim('\u0001', ' ');
                         Form1.ChatAppend(DateTime.Now.ToString("T") + " *" + sender1 + " " + msg);
                         WikiFormatter.CallFormatting(XmlStore.GetXML(MasterFile, "LOG_Format"), DateTime.Now.ToString("T") + " *" + sender1 + " " + msg);
                     }
