@@ -74,7 +74,7 @@ namespace Soldefen
         /// <returns></returns>
         private static string[] splitMsg(string msg)
         {
-            if (msg.Length > 512)
+            if (System.Text.Encoding.UTF8.GetByteCount("PRIVMSG " + ChannelName + " :" + msg + "\r\n") > 512)
             {                
                 string[] parts = msg.Split(' ');
                 int halfLength = parts.Length / 2;
