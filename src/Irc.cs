@@ -8,7 +8,7 @@ namespace Soldefen
     {
         public static MetaBuilders.Irc.Client IrcClient;
         private static string MasterFile = "./xml/Master.xml";
-        public static string cmd = "";
+        public static volatile string cmd = "";
         public static string ChannelName = XmlStore.GetXML(MasterFile, "IRC_Channel");
         public static bool ConStatus = false;
         
@@ -39,20 +39,21 @@ namespace Soldefen
                     }
                     else
                     {
-                        if (cmd == "/quit" || cmd == "quit") { break; }
-                        if (cmd.StartsWith("/me"))
+                        string typed = cmd;
+                        if (typed == "/quit" || typed == "quit") { break; }
+                        if (typed.StartsWith("/me"))
                         {   
-                            cmd = cmd.Substring(3).TrimStart(' ');
-                            IrcClient.SendAction(cmd, ChannelName);
-                            Form1.ChatAppend(DateTime.Now.ToString("T") + " *Soldefen> " + cmd);
-                            cmd = "";
+                            string action = typed.Substring(3).TrimStart(' ');
+                            IrcClient.SendAction(action, ChannelName);
+                            Form1.ChatAppend(DateTime.Now.ToString("T") + " *Soldefen> " + action);
+                            System.Threading.Interlocked.CompareExchange(ref cmd, "", typed);
                         }
                         else
                         {
-                            string[] parts = splitMsg(cmd);
+                            string[] parts = splitMsg(typed);
                             for (int i = 1; i < parts.Length; i++) { IrcClient.SendChat(parts[i], ChannelName); }
-                            Form1.ChatAppend(DateTime.Now.ToString("T") + " <Soldefen> " + cmd);
-                            cmd = "";
+                            Form1.ChatAppend(DateTime.Now.ToString("T") + " <Soldefen> " + typed);
+                            System.Threading.Interlocked.CompareExchange(ref cmd, "", typed);
                         }
                     }
                 }
