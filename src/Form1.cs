@@ -22,7 +22,7 @@ namespace Soldefen
             Size = new System.Drawing.Size(640, 420);
             Text = "Soldefen - Disconnected";
 
-            send.Click += (s, e) => { Irc.cmd = input.Text; input.Clear(); };
+            send.Click += (s, e) => { Irc.cmd = input.Text; input.Clear(); input.Focus(); };
             connect.Click += (s, e) => { Irc.cmd = ""; new Thread(Irc.Connect) { IsBackground = true }.Start(); };
             System.Windows.Forms.Timer status = new System.Windows.Forms.Timer { Interval = 500, Enabled = true };
             status.Tick += (s, e) => Text = "Soldefen - " + (Irc.ConStatus ? "Connected" : "Disconnected");

@@ -103,6 +103,7 @@ namespace Soldefen.Tests
             WaitShown("is now known as");
             Type("hello all");
             Assert.EndsWith(" PRIVMSG #game :hello all", bob.WaitFor("PRIVMSG"));
+            Assert.True((bool)Window.Invoke(new Func<bool>(() => Window.input.Focused)));
             string half = String.Concat(Enumerable.Repeat("word ", 50));
             Type(half + half.Trim());
             Assert.EndsWith(" PRIVMSG #game :" + half.Trim(), bob.WaitFor("PRIVMSG"));
