@@ -79,17 +79,17 @@ namespace Soldefen
             {                
                 string[] parts = msg.Split(' ');
                 int halfLength = parts.Length / 2;
-                string sndHalf = "";
-                string fstHalf = "";
+                string firstHalf = "";
+                string secondHalf = "";
                 for (int i = 0; i < halfLength; i++)
                 {
-                    sndHalf += parts[i] + " ";
+                    firstHalf += parts[i] + " ";
                 }
                 for (int i = halfLength; i < parts.Length; i++)
                 {
-                    fstHalf += parts[i] + " ";
+                    secondHalf += parts[i] + " ";
                 }
-                return new string[] {"3", sndHalf, fstHalf};
+                return new string[] {"3", firstHalf, secondHalf};
             }
             else
             {
