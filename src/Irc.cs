@@ -150,8 +150,8 @@ namespace Soldefen
                     msg = String.Join(" ", x, 3, x.GetUpperBound(0) - 2);
                     sender1 = x[0].Split('!')[0];
                     sender1 = sender1.Split(':')[1];
-                    string[] oldnick = e.Data.Split(':');
-                    Form1.ChatAppend("User: " + sender1 + " is now known as " + oldnick[oldnick.Length - 1] + ".");
+                    string[] nickParts = e.Data.Split(':');
+                    Form1.ChatAppend("User: " + sender1 + " is now known as " + nickParts[nickParts.Length - 1] + ".");
                     break;             
                 case "PRIVMSG":
                     channel = x[2].ToLower();
