@@ -158,7 +158,6 @@ namespace Soldefen
                     msg = String.Join(" ", x, 3, x.GetUpperBound(0) - 2);
                     sender1 = x[0].Split('!')[0];
                     sender1 = sender1.Split(':')[1];
-                    string checkmsg = msg.Substring(1, msg.Length - 1);                    
                     msg = msg.Substring(1, msg.Length - 1);
                     msg = msg.Replace('“', '"');
                     msg = msg.Replace('”', '"');
@@ -167,7 +166,7 @@ namespace Soldefen
                     msg = System.Text.RegularExpressions.Regex.Replace(msg, @"[\x02\x1F\x0F\x16]|\x03(\d\d?(,\d\d?)?)?", String.Empty);
                     msg = msg.Replace('”', '"');
 
-                    if (msg.Contains("\u0001ACTION".ToString()))
+                    if (msg.Contains("\u0001ACTION"))
                     {
                         msg = msg.Replace("\u0001ACTION", String.Empty).Trim('\u0001', ' ');
                         Form1.ChatAppend(DateTime.Now.ToString("T") + " *" + sender1 + " " + msg);
