@@ -100,7 +100,7 @@ namespace Soldefen
         private static void welcomed( object sender, IrcMessageEventArgs<WelcomeMessage> e )
         {
             Form1.ChatAppend("Welcome message received.");
-            IrcClient.SendJoin(XmlStore.GetXML("./xml/Master.xml", "IRC_Channel"));
+            IrcClient.SendJoin(XmlStore.GetXML(MasterFile, "IRC_Channel"));
             ConStatus = true;
         }
         private static void dataReceived( object sender, ConnectionDataEventArgs e )
